@@ -598,7 +598,7 @@ internal sealed class ApplyEngine
         if (!Directory.Exists(backupRoot)) return;
 
         var dirs = Directory.EnumerateDirectories(backupRoot)
-            .OrderByDescending(d => d) // 名字带时间戳，倒序即最新
+            .OrderByDescending(d => d[(d.LastIndexOf('-') + 1)..]) // 名字带时间戳，倒序即最新
             .ToList();
 
         foreach (var dir in dirs.Skip(1))
