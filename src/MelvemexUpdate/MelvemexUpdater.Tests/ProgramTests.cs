@@ -45,9 +45,9 @@ public sealed class ProgramTests : IDisposable
         var delta = RawPackage(Manifest("1.1", "1.0", ("a.txt", "A2", true), ("keep.txt", "K", false)), ("a.txt", "A2"));
         var otherBase = RawPackage(Manifest("1.1", "0.9", ("a.txt", "A2", true), ("keep.txt", "K", false)), ("a.txt", "A2"));
 
-        File.WriteAllText(Path.Combine(InstallDir, "keep.txt"), "changed");
-        foreach (var package in new[] { delta, otherBase })
+        foreach (var (package, keep) in new[] { (otherBase, "K"), (delta, "changed") })
         {
+            File.WriteAllText(Path.Combine(InstallDir, "keep.txt"), keep);
             var (failedCode, failed) = Run(package);
             Assert.Equal(1, failedCode);
             Assert.Equal("DELTA_NOT_APPLICABLE", failed.GetProperty("code").GetString());
@@ -201,7 +201,7 @@ public sealed class ProgramTests : IDisposable
     /// <summary>现网安装：写入文件和对应的 melvemex-update.json。</summary>
     private void Install(string version, params (string Path, string Content)[] files)
     {
-        foreach (var (path, content) in files.Append(("melvemex-update.json", Manifest(version, null, files.Select(f => (f.Path, f.Content, true)).ToArray()))))
+        foreach (var (path, content) in files.Append(("melvemex-update.json", FullManifest(version, files))))
         {
             var target = Path.Combine(InstallDir, path);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
@@ -211,7 +211,10 @@ public sealed class ProgramTests : IDisposable
 
     /// <summary>全量包：清单与 zip 内容一致。</summary>
     private string Package(string version, params (string Path, string Content)[] files)
-        => RawPackage(Manifest(version, null, files.Select(f => (f.Path, f.Content, true)).ToArray()), files);
+        => RawPackage(FullManifest(version, files), files);
+
+    private static string FullManifest(string version, (string Path, string Content)[] files)
+        => Manifest(version, null, files.Select(f => (f.Path, f.Content, true)).ToArray());
 
     /// <summary>任意清单（null 表示不放清单）加任意条目的 zip 包。</summary>
     private string RawPackage(string? manifestJson, params (string Path, string Content)[] entries)
