@@ -111,14 +111,19 @@ public sealed class ProgramTests : IDisposable
     public void FailurePartWay_RollsBackReplacedFiles()
     {
         Install("1.0", ("a.txt", "A1"));
-        File.WriteAllText(Path.Combine(InstallDir, "sub"), "a file where a folder goes");
 
-        var (code, result) = Run(Package("1.1", ("a.txt", "A2"), ("sub/c.txt", "C")));
+        // 挡路的文件分别让覆盖和升级器自更新暂存中途失败
+        foreach (var (blocker, extra) in new[] { ("sub", "sub/c.txt"), (".pending-updater", "bin/MelvemexUpdater.dll") })
+        {
+            File.WriteAllText(Path.Combine(InstallDir, blocker), "a file where a folder goes");
 
-        Assert.Equal(1, code);
-        Assert.StartsWith("应用失败已回滚", result.GetProperty("message").GetString());
-        Assert.Equal("A1", Read("a.txt"));
-        Assert.Equal("1.0", UpdateManifest.TryParse(Read("melvemex-update.json"))!.Version);
+            var (code, result) = Run(Package("1.1", ("a.txt", "A2"), (extra, "C")));
+
+            Assert.Equal(1, code);
+            Assert.StartsWith("应用失败已回滚", result.GetProperty("message").GetString());
+            Assert.Equal("A1", Read("a.txt"));
+            Assert.Equal("1.0", UpdateManifest.TryParse(Read("melvemex-update.json"))!.Version);
+        }
     }
 
     [Fact]

@@ -152,8 +152,8 @@ internal sealed class ApplyEngine
             {
                 ApplyFiles(stagingDir, targetRoot, backupDir, manifest, applied);
                 MoveStaleFilesToBackup(targetRoot, backupDir, oldManifest, newPaths, deleted);
-                WriteInstalledManifest(targetRoot, manifestJson);
                 StageUpdaterSelfUpdate(stagingDir, targetRoot, manifest);
+                WriteInstalledManifest(targetRoot, manifestJson);
             }
             catch (Exception ex)
             {
