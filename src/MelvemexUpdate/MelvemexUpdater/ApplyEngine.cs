@@ -1,9 +1,7 @@
 using System.Diagnostics;
-using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 
 namespace MelvemexUpdater;
 
