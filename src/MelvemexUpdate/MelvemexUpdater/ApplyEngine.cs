@@ -497,7 +497,6 @@ internal sealed class ApplyEngine
                 (ex is IOException || ex is UnauthorizedAccessException) && attempt < maxAttempts)
             {
                 Thread.Sleep(300);
-                continue;
             }
         }
 
